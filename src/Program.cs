@@ -10,6 +10,7 @@ namespace LtxChecker
     {
         static void Main(string[] args)
         {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             // Both the root and system.ltx come from the working directory.
             IniFile system_ltx = new IniFile(Environment.CurrentDirectory, Path.Combine(Environment.CurrentDirectory, "system.ltx"));
             // Maps each spawn value to the first section seen with it; later sections with that
