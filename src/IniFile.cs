@@ -36,7 +36,7 @@ namespace LtxChecker
             // this gives "cfg\a.ltx".
             String displayName = fileName.Substring(m_root.Length + 1);
             // Files are decoded as code page 1251.
-            StreamReader sr = new StreamReader(File.Open(fileName, FileMode.Open, FileAccess.Read), Encoding.GetEncoding(1251));
+            using StreamReader sr = new StreamReader(File.Open(fileName, FileMode.Open, FileAccess.Read), Encoding.GetEncoding(1251));
             String line;
 
             Section cur_section = null;
